@@ -396,7 +396,7 @@ public sealed class PleskProvisioningProvider : ProvisioningProviderBase, IProvi
         return new PleskNewCustomer(
             context.Username,
             context.Password,
-            ContactName: !string.IsNullOrWhiteSpace(name) && PleskInputRules.IsSendable(name) ? name.Trim() : context.Username,
+            DisplayName: !string.IsNullOrWhiteSpace(name) && PleskInputRules.IsSendable(name) ? name.Trim() : context.Username,
             Email: !string.IsNullOrWhiteSpace(email) && PleskInputRules.IsSendable(email) ? email.Trim() : null);
     }
 

@@ -9,7 +9,7 @@ namespace Renrelia.Hostpanel.Plugins.Plesk.Domain;
 /// <param name="Password">The onboarding password.</param>
 /// <param name="DisplayName">The holder's name.</param>
 /// <param name="Email">Notification address.</param>
-public sealed record PleskNewCustomer(string Login, string Password, string DisplayName, string Email)
+public sealed record PleskNewCustomer(string Login, string Password, string DisplayName, string? Email)
 {
     /// <summary>
     /// The record's ToString prints only this, so the login appears while password, display name

@@ -155,7 +155,7 @@ internal sealed class PleskApiClient : IPleskApi
     public Task<bool> SetCustomerSuspendedAsync(
         PleskConnection connection, string login, bool suspended, CancellationToken ct)
     {
-        var status = suspended ? PleskCustomerStatus.Suspended : PleskCustomerStatus.Active;
+        var status = suspended ? PleskCustomerStatus.DisabledByAdmin : PleskCustomerStatus.Active;
         // The status goes on the wire as the enum's integer value.
         return SetCustomerAsync(connection, login, new XElement("status", (int)status), ct);
     }
@@ -488,11 +488,11 @@ internal sealed class PleskApiClient : IPleskApi
 
     /// <summary>The named limits, read by name rather than by position.</summary>
     private static PleskLimits ReadLimits(XElement? limits) => new(
-        DiskSpace: ReadLimit(limits, DiskSpaceLimit),
-        TransferBytes: ReadLimit(limits, TrafficLimit),
+        DiskBytes: ReadLimit(limits, DiskSpaceLimit),
+        TrafficBytes: ReadLimit(limits, TrafficLimit),
         Mailboxes: ReadCount(limits, MailboxesLimit),
         Databases: ReadCount(limits, DatabasesLimit),
-        Websites: ReadCount(limits, SitesLimit));
+        Sites: ReadCount(limits, SitesLimit));
 
     /// <summary>A count-style limit, narrowed to <see cref="int"/>; <c>null</c> for unlimited or where it will not fit.</summary>
     private static int? ReadCount(XElement? limits, string name)

@@ -66,5 +66,5 @@ public interface IPleskApi
 
     /// <summary>Exclusive hosting IP for a new subscription (<c>ip get --type exclusive</c>):
     /// a preferred address still present, else the first exclusive one.</summary>
-    Task<PleskLookup<string>> FindHostingIpAsync(PleskConnection connection, string preferred, CancellationToken ct);
+    Task<PleskLookup<string>> FindHostingIpAsync(PleskConnection connection, string? preferred, CancellationToken ct);
 }
