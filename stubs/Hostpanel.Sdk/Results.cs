@@ -65,7 +65,7 @@ public sealed record PanelAccountListResult(IReadOnlyList<PanelAccount>? Account
     // A record prints a list by its type name, so the accounts are printed one by one.
     private bool PrintMembers(System.Text.StringBuilder builder)
     {
-        builder.Append("Accounts = [").AppendJoin(", ", Accounts ?? []).Append("], NextCursor = ").Append(NextCursor).Append(", Reason = ").Append(Reason);
+        builder.Append("Accounts = ").Append(Accounts is null ? null : $"[{string.Join(", ", Accounts)}]").Append(", NextCursor = ").Append(NextCursor).Append(", Reason = ").Append(Reason);
         return true;
     }
 }
