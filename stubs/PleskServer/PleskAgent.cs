@@ -127,6 +127,7 @@ public sealed class PleskAgent
         if (values?.Element("status")?.Value is { } text)
         {
             if (!int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out var status) || status is not (0 or SuspendedStatus)) return Error(BadPacket, "Unknown status.");
+            // A status the customer already has is refused; the plugin reads that refusal as already done.
             if (status == customer.Status) return Error(OperationFailed, "The customer already has this status.");
             customer.Status = status;
         }
