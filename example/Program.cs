@@ -21,7 +21,8 @@ try
         UseHttp = bool.TryParse(settings["http"], out var useHttp) && useHttp,
     };
     var level = Enum.Parse<PanelAccountLevel>(settings["level"] ?? nameof(PanelAccountLevel.Customer), ignoreCase: true);
-    PanelService Account() => new(settings["service-id"] ?? "1", Required("account"));
+    var serviceId = settings["service-id"] ?? "1";
+    PanelService Account() => new(serviceId, Required("account"));
 
     var provider = new PleskProvisioningProvider(settings, logging.CreateLogger<PleskProvisioningProvider>(), new OneClientTransport(client));
     IProvisioningPanelAccountPlugin accounts = provider;
@@ -34,7 +35,7 @@ try
     {
         "test" => await accounts.TestConnectionAsync(new(server), ct),
         "create" => await accounts.CreateAccountAsync(
-            new(server, new PanelService(settings["service-id"] ?? "1", null), level, Required("user"), Required("domain"), Required("password"),
+            new(server, new PanelService(serviceId, null), level, Required("user"), Required("domain"), Required("password"),
                 new PanelPackage(Required("package")), new PanelClient(settings["client-name"], settings["client-email"])),
             ct),
         "suspend" => await accounts.SuspendAccountAsync(new(server, Account()), ct),

@@ -70,8 +70,8 @@ public sealed class PleskAgent
                 "customer/del" => [WithCustomer(verb, c => { _state.Customers.Remove(c); return Ok(Id(c.Id)); })],
                 "webspace/add" => [AddSubscription(verb)],
                 "webspace/get" => GetSubscriptions(verb),
-                "webspace/set" => [WithSubscription(verb, (_, s) => SetFtpPassword(s, verb))],
-                "webspace/switch-subscription" => [WithSubscription(verb, (_, s) => SwitchPlan(s, verb.Element("plan-guid")?.Value))],
+                "webspace/set" => [WithSubscription(verb, s => SetFtpPassword(s, verb))],
+                "webspace/switch-subscription" => [WithSubscription(verb, s => SwitchPlan(s, verb.Element("plan-guid")?.Value))],
                 "webspace/get_traffic" => [GetTraffic(verb)],
                 "service-plan/get" => GetPlans(verb.Element("filter")?.Element("name")?.Value),
                 _ => null,
@@ -100,9 +100,9 @@ public sealed class PleskAgent
     private XElement WithCustomer(XElement verb, Func<Customer, XElement> answer) =>
         CustomerOf(verb.Element("filter")?.Element("login")?.Value) is { } customer ? answer(customer) : Error(NotFound, "Client does not exist.");
 
-    private XElement WithSubscription(XElement verb, Func<Customer, Subscription, XElement> answer) =>
-        CustomerOf(verb.Element("filter")?.Element("owner-login")?.Value) is { Subscriptions: [var subscription, ..] } owner
-            ? answer(owner, subscription)
+    private XElement WithSubscription(XElement verb, Func<Subscription, XElement> answer) =>
+        CustomerOf(verb.Element("filter")?.Element("owner-login")?.Value) is { Subscriptions: [var subscription, ..] }
+            ? answer(subscription)
             : Error(NotFound, "Webspace does not exist.");
 
     private XElement AddCustomer(XElement? info)
