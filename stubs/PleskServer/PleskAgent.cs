@@ -1,6 +1,5 @@
 // Stand-in for a Plesk server: answers the Plesk XML API packets the plugin sends, computed from the state it holds.
 using System.Globalization;
-using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -21,7 +20,6 @@ public sealed class PleskAgent
     private readonly string _key;
     private readonly PleskState _state;
     private readonly Lock _gate = new();
-    private readonly Dictionary<string, (string Login, string UserIp)> _sessions = [];
     private int _lastId;
 
     public PleskAgent(string key, PleskState state)
@@ -222,18 +220,15 @@ public sealed class PleskAgent
     private XElement CreateSession(XElement verb)
     {
         if (CustomerOf(verb.Element("login")?.Value) is null) return Error(NotFound, "Client does not exist.");
-        string userIp;
         try
         {
-            userIp = Encoding.ASCII.GetString(Convert.FromBase64String(verb.Element("data")?.Element("user_ip")?.Value ?? ""));
+            Convert.FromBase64String(verb.Element("data")?.Element("user_ip")?.Value ?? "");
         }
         catch (FormatException)
         {
             return Error(BadPacket, "user_ip is not base64.");
         }
 
-        var session = Guid.NewGuid().ToString("N");
-        _sessions[session] = (verb.Element("login")!.Value, userIp);
-        return Ok(new XElement("id", session));
+        return Ok(new XElement("id", Guid.NewGuid().ToString("N")));
     }
 }
