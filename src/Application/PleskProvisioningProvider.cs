@@ -426,7 +426,7 @@ public sealed class PleskProvisioningProvider : ProvisioningProviderBase, IProvi
     /// <summary>The reason for a refused subscription: error 1007 is a refusal of the domain, a package the server cannot find is an unknown package, anything else is unexplained.</summary>
     private async Task<PanelRefusalReason> ExplainRefusedOrderAsync(PleskConnection connection, PanelPackage package, int? errorCode, CancellationToken ct)
     {
-        if (errorCode == 1007) return PanelRefusalReason.DomainInvalid;
+        if (errorCode == PleskErrorCodes.NameRefused) return PanelRefusalReason.DomainInvalid;
 
         // Reached only for error codes other than 1007. Unlike the other lookups, an undecided
         // result is not thrown here; it yields the unexplained reason, since the order is already

@@ -117,7 +117,7 @@ internal sealed class PleskApiClient : IPleskApi
         {
             // Access refusals have already been thrown by SendAsync. Of what is left, only 1013
             // means no such customer; any other code says nothing either way.
-            return reply.ErrorCode == 1013 ? PleskLookup<PleskCustomer>.NotFound : PleskLookup<PleskCustomer>.Unknown;
+            return reply.ErrorCode == PleskErrorCodes.ObjectNotFound ? PleskLookup<PleskCustomer>.NotFound : PleskLookup<PleskCustomer>.Unknown;
         }
 
         var info = reply.Result?.Element("data")?.Element("gen_info");
@@ -182,7 +182,7 @@ internal sealed class PleskApiClient : IPleskApi
         if (!reply.IsSuccess)
         {
             // Either code is taken to mean there is nothing to find; anything else is not knowledge.
-            return reply.ErrorCode is 1013 or 1015
+            return reply.ErrorCode is PleskErrorCodes.ObjectNotFound or PleskErrorCodes.OwnerNotFound
                 ? PleskLookup<PleskSubscription>.NotFound
                 : PleskLookup<PleskSubscription>.Unknown;
         }
@@ -261,7 +261,7 @@ internal sealed class PleskApiClient : IPleskApi
         var reply = await SendAsync(connection, operation, ct);
         if (!reply.IsSuccess)
         {
-            return reply.ErrorCode is 1013 or 1015
+            return reply.ErrorCode is PleskErrorCodes.ObjectNotFound or PleskErrorCodes.OwnerNotFound
                 ? PleskLookup<PleskUsage>.NotFound
                 : PleskLookup<PleskUsage>.Unknown;
         }
@@ -343,7 +343,7 @@ internal sealed class PleskApiClient : IPleskApi
         {
             // The one refusal "there is no plan to find" is specifically 1013; anything
             // else says nothing about whether the plan exists.
-            return reply.ErrorCode == 1013
+            return reply.ErrorCode == PleskErrorCodes.ObjectNotFound
                 ? PleskLookup<string>.NotFound : PleskLookup<string>.Unknown;
         }
 
